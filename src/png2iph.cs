@@ -101,9 +101,9 @@ namespace DorleLor {
                             int b = (v >> 10) & 0x1F;
                             int g = (v >> 5) & 0x1F;
                             int r = v & 0x1F;
-                            // A set bit 15 becomes fully transparent, and a clear bit becomes
-                            // opaque.
-                            byte a = ((v & 0x8000) != 0) ? (byte)0 : (byte)255;
+                            // A set bit 15 becomes alpha 128, which PngToIph reads back as the
+                            // flag, and a clear bit becomes opaque.
+                            byte a = ((v & 0x8000) != 0) ? (byte)128 : (byte)255;
 
                             // Format32bppArgb stores each pixel in memory as B, G, R, A, so byte 0
                             // is the blue slot. PngToIph reads the same slots back into the same

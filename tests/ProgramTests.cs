@@ -101,6 +101,20 @@ namespace DorleLor {
         }
 
         [Fact]
+        public void FlagsAndColoursSurviveIph2PngAndBack() {
+            string dir = NewFolder();
+            ushort[] words = { 0x8000, 0x7C00, 0xFC00, 0x03E0, 0x83E0, 0x801F, 0x4210, 0xC210 };
+            WriteIph(Path.Combine(dir, "in.iph"), 4, 2, words);
+
+            string stdout, stderr;
+            Assert.Equal(0, Run(out stdout, out stderr, "iph2png", Path.Combine(dir, "in.iph")));
+            Assert.Equal(0, Run(out stdout, out stderr, "png2iph", Path.Combine(dir, "in.png"),
+                Path.Combine(dir, "back.iph")));
+
+            Assert.Equal(words, ReadIphWords(Path.Combine(dir, "back.iph")));
+        }
+
+        [Fact]
         public void Iph2PngFailsOnAFileThatIsNotIph() {
             string dir = NewFolder();
             File.WriteAllText(Path.Combine(dir, "in.iph"), "not an image");
