@@ -10,7 +10,7 @@ namespace DorleLor {
     public class ProgramTests {
         // Main ends a usage error with Environment.Exit, so the program runs in its own process,
         // the way a user starts it, and never inside the test host.
-        static int Run(out string stdout, out string stderr, params string[] args) {
+        static int Run(out string stderr, params string[] args) {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "png2iph.exe");
             string quoted = string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""));
             var psi = new ProcessStartInfo("mono", quoted) {
@@ -19,8 +19,9 @@ namespace DorleLor {
                 RedirectStandardError = true
             };
             using (Process p = Process.Start(psi)) {
+                // Both pipes are drained so that the child never blocks on a full one.
                 var err = p.StandardError.ReadToEndAsync();
-                stdout = p.StandardOutput.ReadToEnd();
+                p.StandardOutput.ReadToEnd();
                 stderr = err.Result;
                 p.WaitForExit();
                 return p.ExitCode;
@@ -73,8 +74,8 @@ namespace DorleLor {
                 bmp.Save(Path.Combine(dir, "in.png"), ImageFormat.Png);
             }
 
-            string stdout, stderr;
-            Assert.Equal(0, Run(out stdout, out stderr, "png2iph", Path.Combine(dir, "in.png")));
+            string stderr;
+            Assert.Equal(0, Run(out stderr, "png2iph", Path.Combine(dir, "in.png")));
 
             ushort[] words = ReadIphWords(Path.Combine(dir, "in.iph"));
             Assert.Equal(new ushort[] { 0x7C00, 0x03E0, 0x001F, 0x7FFF, 0x4210 }, words.Take(5));
@@ -86,8 +87,8 @@ namespace DorleLor {
             string dir = NewFolder();
             WriteIph(Path.Combine(dir, "in.iph"), 3, 2, 0x7C00, 0x4210, 0x03E0, 0x001F, 0x7FFF, 0x0000);
 
-            string stdout, stderr;
-            Assert.Equal(0, Run(out stdout, out stderr, "iph2png", Path.Combine(dir, "in.iph")));
+            string stderr;
+            Assert.Equal(0, Run(out stderr, "iph2png", Path.Combine(dir, "in.iph")));
 
             Color[] expected = { Color.FromArgb(255, 0, 0), Color.FromArgb(131, 131, 131),
                 Color.FromArgb(0, 255, 0), Color.FromArgb(0, 0, 255),
@@ -106,9 +107,9 @@ namespace DorleLor {
             ushort[] words = { 0x8000, 0x7C00, 0xFC00, 0x03E0, 0x83E0, 0x801F, 0x4210, 0xC210 };
             WriteIph(Path.Combine(dir, "in.iph"), 4, 2, words);
 
-            string stdout, stderr;
-            Assert.Equal(0, Run(out stdout, out stderr, "iph2png", Path.Combine(dir, "in.iph")));
-            Assert.Equal(0, Run(out stdout, out stderr, "png2iph", Path.Combine(dir, "in.png"),
+            string stderr;
+            Assert.Equal(0, Run(out stderr, "iph2png", Path.Combine(dir, "in.iph")));
+            Assert.Equal(0, Run(out stderr, "png2iph", Path.Combine(dir, "in.png"),
                 Path.Combine(dir, "back.iph")));
 
             Assert.Equal(words, ReadIphWords(Path.Combine(dir, "back.iph")));
@@ -119,19 +120,19 @@ namespace DorleLor {
             string dir = NewFolder();
             File.WriteAllText(Path.Combine(dir, "in.iph"), "not an image");
 
-            string stdout, stderr;
-            Assert.NotEqual(0, Run(out stdout, out stderr, "iph2png", Path.Combine(dir, "in.iph")));
+            string stderr;
+            Assert.NotEqual(0, Run(out stderr, "iph2png", Path.Combine(dir, "in.iph")));
             Assert.Contains("IPFDLL_ReadIPF failed", stderr);
             Assert.False(File.Exists(Path.Combine(dir, "in.png")));
         }
 
         [Fact]
         public void UsageErrorsExitWithCodeTwo() {
-            string stdout, stderr;
-            Assert.Equal(2, Run(out stdout, out stderr));
+            string stderr;
+            Assert.Equal(2, Run(out stderr));
             Assert.Contains("Usage:", stderr);
 
-            Assert.Equal(2, Run(out stdout, out stderr, "convert", "in.png"));
+            Assert.Equal(2, Run(out stderr, "convert", "in.png"));
             Assert.Contains("Unknown command", stderr);
         }
     }
