@@ -103,6 +103,7 @@ int IPFDLL_ReadIPF(const char *filename, ImageInfo *info) {
         /* The pixel data ends where the length at 0x3C, counted from 0x38, says. */
         size_t end = 0x38 + (size_t)get32(file + 0x3C);
         Reader r = { file + 0x58, file + (end < (size_t)size ? end : (size_t)size), 0 };
+        /* One spare word, so that an empty image still allocates and the caller reports it. */
         img = calloc((size_t)w * h + 1, 2);
         if (!img)
             r.bad = 1;
