@@ -98,9 +98,9 @@ namespace DorleLor {
                             // the third byte of the row pixel, bits 5-9 to the second, and bits
                             // 0-4 to the first.
                             ushort v = (ushort)pix[si + x];
-                            int b = (v >> 10) & 0x1F;
+                            int r = (v >> 10) & 0x1F;
                             int g = (v >> 5) & 0x1F;
-                            int r = v & 0x1F;
+                            int b = v & 0x1F;
                             // A set bit 15 becomes alpha 128, which PngToIph reads back as the
                             // flag, and a clear bit becomes opaque.
                             byte a = ((v & 0x8000) != 0) ? (byte)128 : (byte)255;
@@ -109,9 +109,9 @@ namespace DorleLor {
                             // is the blue slot. PngToIph reads the same slots back into the same
                             // bit fields, so a round trip keeps channels in place. The 0-31 to
                             // 0-255 expansion maps 31 to 255 and 16 to 131.
-                            row[di + 0] = (byte)(r * 255 / 31);
+                            row[di + 0] = (byte)(b * 255 / 31);
                             row[di + 1] = (byte)(g * 255 / 31);
-                            row[di + 2] = (byte)(b * 255 / 31);
+                            row[di + 2] = (byte)(r * 255 / 31);
                             row[di + 3] = a;
                             di += 4;
                         }
