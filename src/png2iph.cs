@@ -202,8 +202,7 @@ namespace DorleLor {
 
                         // The unmanaged buffer must stay allocated until this call returns. It is
                         // freed only in the finally block below.
-                        int ok = Native.IPFDLL_WriteIPF16(iphPath, ref info, "IPH ", info.format, IntPtr.Zero);
-                        if (ok == 0)
+                        if (Native.IPFDLL_WriteIPF16(iphPath, ref info, "IPH ", info.format, IntPtr.Zero) == 0)
                             throw new ApplicationException("IPFDLL_WriteIPF16 failed.");
 
                         Console.WriteLine("[OK] {0} -> {1} ({2}x{3})", pngPath, iphPath, w, h);
